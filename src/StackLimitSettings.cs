@@ -42,9 +42,8 @@ namespace MoreEpicerStorage
 
         public static void Announce()
         {
-            if (_announced) return;
+            if (_announced || Applied.Count == 0) return;
             _announced = true;
-            if (Applied.Count == 0) return;
             MelonLogger.Msg("Stack limit settings set " + string.Join(", ", Applied) + ".");
         }
 
