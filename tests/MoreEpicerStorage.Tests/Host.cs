@@ -30,6 +30,7 @@ public abstract class HostTest : IDisposable
     protected static readonly MoreEpicerStorageMod Mod;
     private static readonly string Root = Path.Combine(Path.GetTempPath(), "MoreEpicerStorageTests-" + Guid.NewGuid().ToString("N"));
     protected LoadManager Loader;
+    protected static readonly Vector3 FridgeAt = new(0f, 0.9f, 3f), FridgeSize = new(0.8f, 1.8f, 0.7f);
 
     static HostTest()
     {

@@ -24,8 +24,6 @@ namespace MoreEpicerStorage.Tests;
 
 public class JobTests : HostTest
 {
-    private static readonly Vector3 FridgeAt = new(0f, 0.9f, 3f), FridgeSize = new(0.8f, 1.8f, 0.7f);
-
     [Fact]
     public void PassesRunAtTwoAndTwelveSecondsAndLeavingStartsAfresh()
     {
