@@ -3,7 +3,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Equipping;
 using Il2CppScheduleOne.GameTime;
@@ -19,9 +18,8 @@ using Il2CppScheduleOne.UI;
 using MelonLoader.Utils;
 using MoreEpicerStorage;
 using StandIn;
+using static StandIn.SaveScene;
 using UnityEngine;
-using Il2CppFishNet.Managing.Server;
-using Il2CppFishNet.Object;
 using Il2CppScheduleOne.NPCs;
 using Object = UnityEngine.Object;
 
@@ -35,8 +33,8 @@ File.WriteAllLines(Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPrefer
 
 var cuke = new ItemDefinition { ID = "cuke", StackLimit = 10 };
 var flashlight = new ItemDefinition { ID = "flashlight", StackLimit = 1 };
-var pistol = new IntegerItemDefinition { ID = "m1911", StackLimit = 1 };
 var magazine = new IntegerItemDefinition { ID = "m1911mag", StackLimit = 10 };
+var pistol = Gun("m1911", magazine);
 var product = new ProductDefinition { ID = "ogkush", StackLimit = 20 };
 ItemDefinition[] items = [cuke, flashlight, pistol, magazine, product];
 void Limits(string when) => Console.WriteLine($"  stack limits {when}: " + string.Join(", ", items.Select(item => item.ID + "=" + item.StackLimit)));
@@ -91,12 +89,13 @@ var hotbar = Singleton<PlayerInventory>.Instance.hotbarSlots;
 var guns = (IntegerItemInstance)pistol.GetDefaultInstance(2);
 guns.SetValue(7);
 hotbar[0].SetStoredItem(guns, false);
-scene.Weapon.itemInstance = guns;
+var weapon = (Equippable_RangedWeapon)pistol.Equippable;
+weapon.itemInstance = guns;
 Inventory("hotbar before", hotbar);
-scene.Weapon.Fire();
+weapon.Fire();
 Inventory("hotbar after firing", hotbar);
 Console.WriteLine($"  the two pistols stack again: {hotbar[0].ItemInstance.CanStackWith(hotbar[1].ItemInstance)}");
-scene.Weapon.Reload();
+weapon.Reload();
 Inventory("hotbar after reloading", hotbar);
 
 Console.WriteLine("== Leaving to the menu and loading the save again");
@@ -134,74 +133,25 @@ internal sealed class Scene
     public StorageEntity Shelf, Crate;
     public Station Station;
     public PoliceOfficer Officer;
-    public Equippable_RangedWeapon Weapon;
 
     public static Scene Build(ItemDefinition[] items, string saveFolder)
     {
         var scene = new Scene();
-        var registry = new GameObject("Registry").AddComponent<Registry>();
-        foreach (var item in items) registry.AddToRegistry(item);
-        var weapon = new GameObject("M1911_Equippable").AddComponent<Equippable_RangedWeapon>();
-        weapon.Magazine = items.First(item => item.ID == "m1911mag");
-        items.First(item => item.ID == "m1911").Equippable = weapon;
-        scene.Weapon = weapon;
-
-        var managers = new GameObject("Managers");
-        scene.Loader = managers.AddComponent<LoadManager>();
-        scene.Loader.LoadedGameFolderPath = saveFolder;
-        managers.AddComponent<SaveManager>();
-        managers.AddComponent<ServerManager>();
-        managers.AddComponent<InteractionManager>().Interaction_SearchMask = new LayerMask { value = 1 << 6 };
-        managers.AddComponent<StorageMenu>();
-        managers.AddComponent<SleepController>();
-        new GameObject("Player").AddComponent<PlayerInventory>();
-        var eyes = new GameObject("PlayerCamera");
-        eyes.transform.position = new Vector3(0f, 1.2f, 0f);
-        eyes.AddComponent<PlayerCamera>().Camera = eyes.AddComponent<Camera>();
-
-        scene.Shelf = Storage("Shelf", 10, new Vector3(-4f, 0f, 0f));
-        scene.Crate = Storage("Crate", 40, new Vector3(-6f, 0f, 0f));
-        var closet = new GameObject("StorageCloset");
-        closet.transform.position = new Vector3(8f, 0f, 0f);
-        closet.AddComponent<NetworkObject>().SceneId = 42;
-        var closetStorage = closet.AddComponent<WorldStorageEntity>();
-        closetStorage.StorageEntityName = "Closet";
-        closetStorage.SetGUID(new Il2CppSystem.Guid("6f1c2a9e-0d4b-4c7e-9a55-3b8e21f0c7d1"));
-        closet.AddComponent<BoxCollider>();
-        closet.AddComponent<StorageEntityInteractable>().gameObject.layer = 6;
+        Items(items);
+        scene.Loader = Load(saveFolder);
+        scene.Shelf = Storage("Shelf", 10);
+        scene.Crate = Storage("Crate", 40);
+        WorldStorage().StorageEntityName = "Closet";
 
         var kitchen = new GameObject("Kitchen").transform;
-        Furniture("Fridge", kitchen, new Vector3(0f, 0.9f, 2f), new Vector3(0.8f, 1.8f, 0.7f));
-        Furniture("Kitchen_Cabinet_01", kitchen, new Vector3(2f, 0.45f, 2f), new Vector3(0.8f, 0.9f, 0.5f));
-        Furniture("Bedside_Drawer", kitchen, new Vector3(-2f, 0.3f, 2f), new Vector3(0.5f, 0.5f, 0.4f));
+        Furniture("Fridge", new Vector3(0f, 0.9f, 2f), new Vector3(0.8f, 1.8f, 0.7f), kitchen);
+        Furniture("Kitchen_Cabinet_01", new Vector3(2f, 0.45f, 2f), new Vector3(0.8f, 0.9f, 0.5f), kitchen);
+        Furniture("Bedside_Drawer", new Vector3(-2f, 0.3f, 2f), new Vector3(0.5f, 0.5f, 0.4f), kitchen);
 
         var officer = new GameObject("Officer");
         officer.AddComponent<NPCInventory>();
         scene.Officer = officer.AddComponent<PoliceOfficer>();
         scene.Station = new GameObject("PackagingStation").AddComponent<Station>();
-        scene.Loader.IsGameLoaded = true;
         return scene;
-    }
-
-    private static StorageEntity Storage(string name, int slots, Vector3 position)
-    {
-        var gameObject = new GameObject(name);
-        gameObject.transform.position = position;
-        var storage = gameObject.AddComponent<StorageEntity>();
-        // The saved prefab's own slot count, as the game builds it.
-        storage.SlotCount = slots;
-        storage.ItemSlots = new Il2CppSystem.Collections.Generic.List<ItemSlot>();
-        for (var index = 0; index < slots; index++) storage.ItemSlots.Add(new ItemSlot());
-        return storage;
-    }
-
-    private static void Furniture(string name, Transform parent, Vector3 center, Vector3 size)
-    {
-        var gameObject = new GameObject(name);
-        gameObject.transform.SetParent(parent, false);
-        gameObject.transform.position = new Vector3(center.x, 0f, center.z);
-        gameObject.AddComponent<Renderer>().bounds = new Bounds(center, size);
-        gameObject.AddComponent<BoxCollider>().center = new Vector3(0f, center.y, 0f);
-        gameObject.GetComponent<BoxCollider>().size = size;
     }
 }

@@ -50,8 +50,9 @@ namespace MoreEpicerStorage
             if (storages == null) return;
             foreach (var storage in storages)
             {
-                if (storage == null || Exact.Contains(storage.GetInstanceID())) continue;
+                if (storage == null) continue;
                 var id = storage.GetInstanceID();
+                if (Exact.Contains(id)) continue;
                 // The first count seen is the original; later passes size from it again.
                 if (!Original.ContainsKey(id)) Original[id] = Count(storage);
                 var slots = Enlarged(Original[id]);

@@ -3,17 +3,8 @@
 using System;
 using System.IO;
 using HarmonyLib;
-using Il2CppFishNet.Managing.Server;
-using Il2CppFishNet.Object;
-using Il2CppScheduleOne;
-using Il2CppScheduleOne.Equipping;
-using Il2CppScheduleOne.GameTime;
-using Il2CppScheduleOne.Interaction;
-using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Persistence;
-using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Storage;
-using Il2CppScheduleOne.UI;
 using MelonLoader.Utils;
 using MoreEpicerStorage;
 using StandIn;
@@ -55,72 +46,8 @@ public abstract class HostTest : IDisposable
     protected string SaveFolder => Loader.LoadedGameFolderPath;
     protected string CompartmentFile => Path.Combine(SaveFolder, "MoreEpicerStorage.json");
 
-    /// <summary>A loaded save with the game's managers, a player and a camera at the origin looking along z.</summary>
     protected void Game(string folder = null)
-    {
-        var managers = new GameObject("Managers");
-        Loader = managers.AddComponent<LoadManager>();
-        Loader.LoadedGameFolderPath = folder ?? Path.Combine(Root, Guid.NewGuid().ToString("N"));
-        Loader.IsGameLoaded = true;
-        managers.AddComponent<SaveManager>();
-        managers.AddComponent<ServerManager>();
-        managers.AddComponent<InteractionManager>().Interaction_SearchMask = new LayerMask { value = 1 << 6 };
-        managers.AddComponent<StorageMenu>();
-        managers.AddComponent<SleepController>();
-        new GameObject("Player").AddComponent<PlayerInventory>();
-        var eyes = new GameObject("PlayerCamera");
-        eyes.transform.position = new Vector3(0f, 1f, 0f);
-        eyes.AddComponent<PlayerCamera>().Camera = eyes.AddComponent<Camera>();
-    }
-
-    protected static Registry Items(params ItemDefinition[] items)
-    {
-        var registry = new GameObject("Registry").AddComponent<Registry>();
-        foreach (var item in items) registry.AddToRegistry(item);
-        return registry;
-    }
-
-    protected static IntegerItemDefinition Gun(string id, ItemDefinition magazine)
-    {
-        var weapon = new GameObject(id + "_Equippable").AddComponent<Equippable_RangedWeapon>();
-        weapon.Magazine = magazine;
-        return new IntegerItemDefinition { ID = id, StackLimit = 1, Equippable = weapon };
-    }
-
-    protected static StorageEntity Storage(string name, int slots)
-    {
-        var storage = new GameObject(name).AddComponent<StorageEntity>();
-        storage.SlotCount = slots;
-        storage.ItemSlots = new Il2CppSystem.Collections.Generic.List<ItemSlot>();
-        for (var index = 0; index < slots; index++) storage.ItemSlots.Add(new ItemSlot());
-        return storage;
-    }
-
-    /// <summary>The world storage the compartments are cloned from.</summary>
-    protected static WorldStorageEntity Template(string name = "StorageCloset")
-    {
-        var closet = new GameObject(name);
-        closet.transform.position = new Vector3(20f, 0f, 0f);
-        closet.AddComponent<NetworkObject>();
-        var storage = closet.AddComponent<WorldStorageEntity>();
-        storage.SetGUID(new Il2CppSystem.Guid(Guid.NewGuid().ToString()));
-        closet.AddComponent<BoxCollider>();
-        closet.AddComponent<StorageEntityInteractable>().gameObject.layer = 6;
-        return storage;
-    }
-
-    /// <summary>A piece of furniture standing at (x, 0, z) with one box for its renderer and collider.</summary>
-    protected static GameObject Furniture(string name, Vector3 center, Vector3 size, Transform parent = null)
-    {
-        var furniture = new GameObject(name);
-        if (parent != null) furniture.transform.SetParent(parent, false);
-        furniture.transform.position = new Vector3(center.x, 0f, center.z);
-        furniture.AddComponent<Renderer>().bounds = new Bounds(center, size);
-        var collider = furniture.AddComponent<BoxCollider>();
-        collider.center = new Vector3(0f, center.y, 0f);
-        collider.size = size;
-        return furniture;
-    }
+        => Loader = SaveScene.Load(folder ?? Path.Combine(Root, Guid.NewGuid().ToString("N")));
 
     protected static WorldStorageEntity CompartmentIn(GameObject furniture)
         => furniture.GetComponentInChildren<WorldStorageEntity>(true);

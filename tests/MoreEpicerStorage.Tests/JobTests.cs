@@ -18,6 +18,7 @@ using Il2CppScheduleOne.UI;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static StandIn.SaveScene;
 using BaseItemInstance = Il2CppScheduleOne.Core.Items.Framework.BaseItemInstance;
 
 namespace MoreEpicerStorage.Tests;
@@ -31,7 +32,7 @@ public class JobTests : HostTest
         Game();
         Items(item);
         item.StackLimit = 10;
-        Template();
+        WorldStorage();
         var fridge = Furniture("Fridge", FridgeAt, FridgeSize);
         var shelf = Storage("Shelf", 10);
 
@@ -56,7 +57,7 @@ public class JobTests : HostTest
         var folder = SaveFolder;
         Leave();
         Game(folder);
-        Template();
+        WorldStorage();
         fridge = Furniture("Fridge", FridgeAt, FridgeSize);
         shelf = Storage("Shelf", 10);
         FirstPass();
@@ -161,7 +162,7 @@ public class JobTests : HostTest
         var product = new ProductDefinition { ID = "t5_product", StackLimit = 20 };
         Game();
         Items(item, magazine, product);
-        Template();
+        WorldStorage();
         var fridge = Furniture("Fridge", FridgeAt, FridgeSize);
         var drawer = Furniture("Bedside_Drawer", new Vector3(2f, 0.3f, 3f), new Vector3(0.5f, 0.5f, 0.4f));
         GameObject[] rejected =
@@ -204,7 +205,7 @@ public class JobTests : HostTest
         Leave();
         Game(folder);
         Items(item, magazine, product);
-        Template();
+        WorldStorage();
         fridge = Furniture("Fridge", FridgeAt, FridgeSize);
         FirstPass();
         cold = CompartmentIn(fridge);
@@ -226,7 +227,7 @@ public class JobTests : HostTest
         new Harmony("MoreEpicerStorage.Tests.DeadDrop").Patch(AccessTools.Method(typeof(DeadDrop), nameof(DeadDrop.Awake)),
             postfix: new HarmonyMethod(AccessTools.Method(typeof(JobTests), nameof(DropAwakePostfix))));
         Game();
-        var template = Template();
+        var template = WorldStorage();
         template.gameObject.AddComponent<DeadDrop>().Storage = template;
         var fridge = Furniture("Fridge", FridgeAt, FridgeSize);
         FirstPass();
@@ -261,7 +262,7 @@ public class JobTests : HostTest
     public void StorageSlotsAreTripledUpToEightyAndCompartmentsKeepTheirOwn()
     {
         Game();
-        Template();
+        WorldStorage();
         var fridge = Furniture("Fridge", FridgeAt, FridgeSize);
         var shelf = Storage("Shelf", 10);
         var crate = Storage("Crate", 40);

@@ -8,6 +8,7 @@ using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
 using Xunit;
+using static StandIn.SaveScene;
 
 namespace MoreEpicerStorage.Tests;
 
@@ -19,7 +20,7 @@ public class RuleTests : HostTest
         var item = new ItemDefinition { ID = "t10_item", StackLimit = 10 };
         Game();
         Items(item);
-        Template();
+        WorldStorage();
         var fridge = Furniture("Fridge", FridgeAt, FridgeSize);
         Directory.CreateDirectory(SaveFolder);
         File.WriteAllText(CompartmentFile, "{ not json");
@@ -39,7 +40,7 @@ public class RuleTests : HostTest
             """);
         Game(folder);
         Items(item);
-        Template();
+        WorldStorage();
         fridge = Furniture("Fridge", FridgeAt, FridgeSize);
         FirstPass();
         var held = CompartmentIn(fridge).ItemSlots.Where(slot => slot.ItemInstance != null).ToList();
@@ -65,7 +66,7 @@ public class RuleTests : HostTest
     public void FurnitureWithSeparateBandsGetsOneCompartmentPerBand()
     {
         Game();
-        Template();
+        WorldStorage();
         var wardrobe = new GameObject("Wardrobe");
         wardrobe.transform.position = new Vector3(0f, 0f, 3f);
         foreach (var (name, y, height) in new[] { ("Top", 1.5f, 0.8f), ("Bottom", 0.4f, 0.6f) })
