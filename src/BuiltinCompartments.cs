@@ -157,10 +157,9 @@ public static class BuiltinCompartments
             // A root reached by climbing is marked seen, so another of its pieces does not queue
             // it again.
             if (root != source && !Seen.Add(root.GetInstanceID())) continue;
-            // When climbing changed the transform, the root is queued only if it is a group; a
-            // non-group root is queued only when it is the source itself.
+            // A root is queued once, whether it is the source itself or was reached by climbing.
             if (IsGroup(root)) groups.Add(root);
-            else if (root == source) singles.Add(root);
+            else singles.Add(root);
         }
 
         int made = 0;

@@ -165,6 +165,9 @@ public class JobTests : HostTest
         WorldStorage();
         var fridge = Furniture("Fridge", FridgeAt, FridgeSize);
         var drawer = Furniture("Bedside_Drawer", new Vector3(2f, 0.3f, 3f), new Vector3(0.5f, 0.5f, 0.4f));
+        var door = new GameObject("Wardrobe_Door");
+        var wardrobe = Furniture("Wardrobe", new Vector3(-2f, 0.9f, 3f), new Vector3(1f, 1.8f, 0.6f));
+        door.transform.SetParent(wardrobe.transform, false);
         GameObject[] rejected =
         [
             Furniture("CashCounter", new Vector3(4f, 0.5f, 3f), Vector3.one),
@@ -178,6 +181,7 @@ public class JobTests : HostTest
         FirstPass();
 
         Assert.All(rejected, furniture => Assert.Null(CompartmentIn(furniture)));
+        Assert.NotNull(CompartmentIn(wardrobe));
         var cold = CompartmentIn(fridge);
         var small = CompartmentIn(drawer);
         Assert.Equal(("Fridge", 16, 4), (cold.StorageEntityName, cold.ItemSlots.Count, cold.DisplayRowCount));
