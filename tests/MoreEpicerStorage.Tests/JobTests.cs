@@ -165,6 +165,7 @@ public class JobTests : HostTest
         WorldStorage();
         var fridge = Furniture("Fridge", FridgeAt, FridgeSize);
         var drawer = Furniture("Bedside_Drawer", new Vector3(2f, 0.3f, 3f), new Vector3(0.5f, 0.5f, 0.4f));
+        // The door is made first, so the scan meets it before the wardrobe it belongs to.
         var door = new GameObject("Wardrobe_Door");
         var wardrobe = Furniture("Wardrobe", new Vector3(-2f, 0.9f, 3f), new Vector3(1f, 1.8f, 0.6f));
         door.transform.SetParent(wardrobe.transform, false);
