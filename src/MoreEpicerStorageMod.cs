@@ -29,7 +29,7 @@ namespace MoreEpicerStorage
         public override void OnInitializeMelon()
         {
             StackLimitSettings.EnsureCategory();
-            MelonLogger.Msg($"Storage slot cap is {80}.");
+            MelonLogger.Msg($"Storage slot cap is {StorageSlots.Cap}.");
             StorageSlots.Register(HarmonyInstance);
             GunStacks.Register(HarmonyInstance);
             CopLoadout.Register(HarmonyInstance);
