@@ -493,9 +493,9 @@ public static class BuiltinCompartments
         // Each axis is padded by 0.04 and divided by the inherited scale. Example: a band 1.0 wide
         // under a lossy x scale of 2 gives a local size of 0.52, which is 1.04 in world space.
         hit.size = new Vector3(
-            k(bounds.size.x + 0.04f, lossy.x),
-            k(bounds.size.y + 0.04f, lossy.y),
-            k(bounds.size.z + 0.04f, lossy.z));
+            LocalSize(bounds.size.x + 0.04f, lossy.x),
+            LocalSize(bounds.size.y + 0.04f, lossy.y),
+            LocalSize(bounds.size.z + 0.04f, lossy.z));
         // The proxy claims the storage and uses its own box as the display location.
         Arm(proxy.AddComponent<InteractableObject>(), storage, hit);
     }
@@ -1235,7 +1235,7 @@ public static class BuiltinCompartments
     }
 
     // Divides a world size by a scale, treating a near-zero scale as one.
-    internal static float k(float value, float scale)
+    internal static float LocalSize(float value, float scale)
     {
         // Example: 1.04 with scale 2 or -2 gives 0.52; with scale 0.0005 the value is returned
         // unchanged as 1.04.
