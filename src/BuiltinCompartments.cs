@@ -391,8 +391,8 @@ public static class BuiltinCompartments
     {
         if (_template != null) return _template;
 
-        WorldStorageEntity first = null;
-        int firstScore = int.MinValue;
+        WorldStorageEntity best = null;
+        int bestScore = int.MinValue;
         // FindObjectsOfTypeAll also returns inactive and non-scene objects such as prefabs, which
         // TemplateScore favours.
         var all = Resources.FindObjectsOfTypeAll<WorldStorageEntity>();
@@ -415,12 +415,12 @@ public static class BuiltinCompartments
             // candidate. A reserved-name clone scores int.MinValue and can never be chosen; a
             // marked or stash-like storage wins only when nothing scores above -1000.
             int score = mark.Contains(candidate.GetInstanceID()) ? -1000 : TemplateScore(candidate);
-            if (score > firstScore) { firstScore = score; first = candidate; }
+            if (score > bestScore) { bestScore = score; best = candidate; }
         }
 
-        _template = first;
-        if (first != null) MelonLogger.Msg("Built-in compartments copy " + first.name + ".");
-        return first;
+        _template = best;
+        if (best != null) MelonLogger.Msg("Built-in compartments copy " + best.name + ".");
+        return best;
     }
 
     /// <summary>
@@ -692,8 +692,8 @@ public static class BuiltinCompartments
                 // stops at the first set bit. Example: mask 0b11000 gives layer 3, and mask 0
                 // leaves bit at -1.
                 int bit = (mask & 1) != 0 ? 0 : -1;
-                for (int bit2 = 0; bit < 0 && bit2 < 32; bit2++)
-                    if ((mask & (1 << bit2)) != 0) bit = bit2;
+                for (int layer = 0; bit < 0 && layer < 32; layer++)
+                    if ((mask & (1 << layer)) != 0) bit = layer;
                 if (bit >= 0) { _interactionLayer = bit; return _interactionLayer; }
             }
         }
