@@ -300,7 +300,7 @@ public static class BuiltinCompartments
 
             // Any StorageEntity is accepted; the GUID setup below applies only when it is a
             // WorldStorageEntity.
-            var storage = clone.GetComponent<WorldStorageEntity>() ?? (StorageEntity)clone.GetComponent<StorageEntity>();
+            var storage = clone.GetComponent<WorldStorageEntity>() ?? clone.GetComponent<StorageEntity>();
             if (storage == null) { UnityEngine.Object.Destroy(clone); return false; }
             storage.gameObject.name = ReservedName;
 

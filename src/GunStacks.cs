@@ -284,7 +284,7 @@ namespace MoreEpicerStorage
                 // slot, while the original slot keeps 1 item, which the shot or reload then
                 // changes.
                 var take = item.Quantity - 1;
-                var rest = ((ItemInstance)item).GetCopy(take);
+                var rest = item.GetCopy(take);
                 var restItem = rest != null ? rest.TryCast<IntegerItemInstance>() : null;
                 // This SetValue goes through SetValuePrefix, which returns at once because
                 // _inSplit is set.
