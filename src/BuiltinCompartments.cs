@@ -47,8 +47,8 @@ public static class BuiltinCompartments
     /// </summary>
     private const string ReservedName = "MoreEpicerStorage";
     /// <summary>
-    /// Range written onto every claimed interactable by Claim; HoverFallback separately raises a
-    /// hovered target to at least 5.
+    /// Range written onto every claimed interactable by Claim; HoverFallback also raises a hovered
+    /// target to at least this range.
     /// </summary>
     private const float HoverRange = 5f;
 
@@ -644,8 +644,8 @@ public static class BuiltinCompartments
         {
             target.SetMessage("Open");
             target.SetInteractableState(InteractableObject.EInteractableState.Default);
-            // The range is raised to at least 5 and never lowered.
-            target.MaxInteractionRange = Mathf.Max(target.MaxInteractionRange, 5f);
+            // The range is raised to at least HoverRange and never lowered.
+            target.MaxInteractionRange = Mathf.Max(target.MaxInteractionRange, HoverRange);
             SetHover(manager, target);
             target.Hovered();
             target.ShowMessage();
